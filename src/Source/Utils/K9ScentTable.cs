@@ -745,7 +745,7 @@ namespace K9_Patrol.Source.Utils
                 if (format < FileFormat) _formatUpgraded = true;
 
                 bool pre2Format = format < 2;       // old percentage-hidden packaging
-                bool pre3Format = format < SMELL_REKEY_FORMAT;  // per-item [smell]
+                bool pre3Format = format <= SMELL_REKEY_FORMAT;  // per-item [smell]
 
                 string section = string.Empty;
 
