@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Il2CppFishNet.Managing;
@@ -14,6 +15,8 @@ using Il2CppScheduleOne.Product.Packaging;
 using Il2CppSteamworks;
 using K9_Patrol.Source.Controllers;
 using MelonLoader;
+using SteamNetworkLib.Models;
+using SteamNetworkLib.Utilities;
 using UnityEngine;
 using Xunit;
 
@@ -48,6 +51,19 @@ internal static class Game
     /// <summary>The log written since the given mark (a length of the log).</summary>
     internal static string LogSince(int mark) => Log.ToString()[mark..];
     internal static int LogMark => Log.ToString().Length;
+
+    /// <summary>Takes every K9 message a lobby member was sent, with its type.</summary>
+    internal static List<(string Type, byte[] Packet)> Drain(CSteamID member)
+    {
+        var messages = new List<(string, byte[])>();
+        while (SteamNetworking.ReadP2PPacketFor(member, 77, out _) is byte[] packet)
+            messages.Add((MessageSerializer.GetMessageType(packet), packet));
+        return messages;
+    }
+
+    /// <summary>Sends a K9 message to this machine as another lobby member.</summary>
+    internal static void Send(CSteamID from, P2PMessage message) =>
+        SteamNetworking.SendP2PPacketFrom(from, Me, MessageSerializer.Serialize(message), EP2PSend.k_EP2PSendReliable, 77);
 }
 
 /// <summary>A fresh scene: the game's items, a police station with one officer inside, the combat manager.</summary>
