@@ -33,7 +33,7 @@ public class LobbyTests : GameTest
         var sent = Game.Drain(Game.Other);
         var spawn = MessageSerializer.CreateMessage<K9UnitMessage>(sent.First(m => m.Type == K9UnitMessage.TypeName).Packet);
         Assert.Equal(((byte)K9UnitMessage.Op.Spawn, world.Officer.NetworkObject.ObjectId), (spawn.OpCode, spawn.OfficerId));
-        var snapshot = MessageSerializer.CreateMessage<K9SnapshotMessage>(sent.First(m => m.Type == K9SnapshotMessage.TypeName).Packet);
+        var snapshot = MessageSerializer.CreateMessage<K9SnapshotMessage>(sent.Last(m => m.Type == K9SnapshotMessage.TypeName).Packet);
         Assert.Equal(world.Officer.NetworkObject.ObjectId, Assert.Single(snapshot.Entries).OfficerId);
 
         var guest = world.AddPlayer(Game.Other.m_SteamID.ToString(), new Vector3(0f, 0f, 6f));
@@ -120,5 +120,4 @@ public class LobbyTests : GameTest
         Assert.Empty(K9NPC.Live);
         Assert.Contains($"K9 rejected a 'k9p.unit' message from {Game.Other.m_SteamID}", Game.LogSince(mark));
     }
-
 }
