@@ -69,7 +69,9 @@ SteamMatchmaking.CreateLobby(host, "Host");
 World("lobby created; the officer leaves the station on foot");
 station.OfficerPool.Remove(officer);
 officer.Movement.SetDestination(new Vector3(0f, 0f, 60f));
-MelonHost.Run(3f);
+MelonHost.Run(0.5f);
+Where();
+MelonHost.Run(2.5f);
 SteamMatchmaking.Join(guest, "Guest without the mod");
 World("'Guest without the mod' joins the lobby");
 for (int i = 0; i < 4; i++) { MelonHost.Run(5f); Where(); }

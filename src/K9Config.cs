@@ -62,6 +62,6 @@ internal static class K9Config
         PursuitSpeedMultiplier = _category.CreateEntry("PursuitSpeedMultiplier", 1.5f, description: "Officer speed multiplier while following the dog's lead.");
         MaxUnits = _category.CreateEntry("MaxUnits", 2, description: "How many K9 units can be on patrol at once.");
 
-        _category.SaveToFile(false);
+        _category.SaveToFile();
     }
 }
