@@ -132,8 +132,6 @@ internal sealed class World
     private static int _codes;
 
     internal static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
-
-    internal static int Count<T>() where T : Component => Engine.SceneObjects.SelectMany(g => g.GetComponentsInChildren<T>(true)).Distinct().Count();
 }
 
 /// <summary>Every test runs with the host started.</summary>
