@@ -21,16 +21,15 @@ namespace Il2CppSteamworks
         public override string ToString() => m_SteamID.ToString();
     }
 
-    public enum EP2PSend { k_EP2PSendUnreliable = 0, k_EP2PSendUnreliableNoDelay = 1, k_EP2PSendReliable = 2 }
+    public enum EP2PSend { k_EP2PSendUnreliable = 0, k_EP2PSendReliable = 2 }
 
     public static class SteamAPI
     {
         public static bool IsRunning { get; private set; }
         public static CSteamID LocalUser { get; private set; }
-        public static string LocalName { get; private set; }
 
         /// <summary>Starts Steam for the local user.</summary>
-        public static void Start(ulong steamId, string name) { LocalUser = new CSteamID(steamId); LocalName = name; IsRunning = true; }
+        public static void Start(ulong steamId, string name) { LocalUser = new CSteamID(steamId); IsRunning = true; }
     }
 
     /// <summary>The one lobby of the in-process Steam.</summary>

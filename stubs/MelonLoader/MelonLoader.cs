@@ -77,8 +77,6 @@ namespace MelonLoader
 
     public class MelonPreferences_Entry<T>
     {
-        public string Identifier { get; internal set; }
-        public string Description { get; internal set; }
         public T Value { get; set; }
     }
 
@@ -107,7 +105,7 @@ namespace MelonLoader
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
         {
-            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Description = description, Value = default_value };
+            var entry = new MelonPreferences_Entry<T> { Value = default_value };
             if (_loaded.TryGetValue(identifier, out string text))
             {
                 try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }

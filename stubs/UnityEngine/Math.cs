@@ -16,7 +16,6 @@ namespace UnityEngine
         public static Vector3 one => new(1, 1, 1);
         public static Vector3 up => new(0, 1, 0);
         public static Vector3 right => new(1, 0, 0);
-        public static Vector3 forward => new(0, 0, 1);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -83,9 +82,6 @@ namespace UnityEngine
         public Vector3 center;
         public Vector3 extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size => extents * 2f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 
     public struct LayerMask
@@ -125,9 +121,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random _rng = new(9);
+        private static readonly System.Random _rng = new(9);
         public static float Range(float min, float max) => min + (float)_rng.NextDouble() * (max - min);
-        /// <summary>Re-seeds the engine's random source (the host does this at start).</summary>
-        public static void InitState(int seed) => _rng = new System.Random(seed);
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        public string uri { get; internal set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
 
@@ -26,7 +25,7 @@ namespace UnityEngine.Networking
 
     public static class UnityWebRequestMultimedia
     {
-        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new() { uri = uri };
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new();
     }
 
     public static class DownloadHandlerAudioClip

@@ -155,7 +155,6 @@ namespace UnityEngine
 
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
 
@@ -186,8 +185,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> Scene = new();
         private static readonly List<Object> PendingDestroy = new();
         private static readonly Dictionary<(Type, string), MethodInfo> Methods = new();
-
-        public static IReadOnlyList<GameObject> SceneObjects => Scene;
 
         /// <summary>Advances simulated time by one frame, updates every live behaviour, then destroys what was destroyed.</summary>
         public static void Frame(float deltaTime)
