@@ -152,7 +152,7 @@ namespace MelonLoader
             if (_loaded.TryGetValue(name, out var cached)) return cached as T;
             string file = Path.GetFileNameWithoutExtension(name);
             UnityEngine.Object asset = typeof(T) == typeof(GameObject) ? new GameObject(file, false)
-                : typeof(T) == typeof(AudioClip) ? new AudioClip { name = file, length = length }
+                : typeof(T) == typeof(AudioClip) ? new AudioClip { length = length }
                 : Activator.CreateInstance<T>();
             asset.name = file;
             _loaded[name] = asset;
