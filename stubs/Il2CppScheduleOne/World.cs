@@ -72,12 +72,12 @@ namespace Il2CppScheduleOne.NPCs
         public EType type;
     }
 
-    /// <summary>The NPC's walk speed, overridden by its highest-priority speed control.</summary>
+    /// <summary>The NPC's walk speed, scaled by its highest-priority (multiplicative) speed control.</summary>
     public class NPCSpeedController : MonoBehaviour
     {
         private readonly List<SpeedControl> _controls = new();
         internal float WalkSpeed;
-        public float MoveSpeed => _controls.Count == 0 ? WalkSpeed : _controls.OrderByDescending(c => c.priority).First().speed;
+        public float MoveSpeed => _controls.Count == 0 ? WalkSpeed : WalkSpeed * _controls.OrderByDescending(c => c.priority).First().speed;
 
         public void AddSpeedControl(string id, float speed, int priority, SpeedControl.EType type)
         {

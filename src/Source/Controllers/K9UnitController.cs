@@ -498,9 +498,8 @@ namespace K9_Patrol.Source.Controllers
                     float mult = K9Config.PursuitSpeedMultiplier.Value;
                     if (mult > 1.001f)
                     {
-                        // Base the boost on the higher of the current and the default walk speed.
-                        float baseSpeed = Mathf.Max(sc.MoveSpeed, Officer.Movement.DefaultWalkSpeed);
-                        sc.AddSpeedControl(PURSUIT_SPEED_CONTROL_ID, baseSpeed * mult, PURSUIT_SPEED_PRIORITY, SpeedControl.EType.Multiplicative);
+                        // A multiplicative control: the officer's own speed times the configured boost.
+                        sc.AddSpeedControl(PURSUIT_SPEED_CONTROL_ID, mult, PURSUIT_SPEED_PRIORITY, SpeedControl.EType.Multiplicative);
                     }
                 }
                 else if (!tracking && _speedBoostApplied)
