@@ -134,6 +134,7 @@ namespace K9_Patrol.Source.Controllers
                 }
                 else
                 {
+                    _outsideSince = -1f;
                     if (_officerHasLeftStation)
                     {
                         _outsideSince = -1f;
