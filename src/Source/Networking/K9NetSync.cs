@@ -110,8 +110,7 @@ public static class K9NetSync
     {
         if (!IsServer || officer == null) return;
         var officerId = OfficerId(officer);
-        if (officerId == 0) return;
-        _serverState.Remove(officerId);
+        if (officerId == 0 || !_serverState.Remove(officerId)) return;
         K9SteamLink.BroadcastUnit((byte)K9UnitMessage.Op.Despawn, officerId, OfficerGuid(officer), (byte)K9NetState.Idle, string.Empty);
     }
 
