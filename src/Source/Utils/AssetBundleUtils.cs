@@ -38,7 +38,7 @@ namespace K9_Patrol.Source.Utils
                     return null;
                 }
 
-                Stream resStream = melonAssembly.Assembly.GetManifestResourceStream(actualName);
+                using Stream resStream = melonAssembly.Assembly.GetManifestResourceStream(actualName);
                 if (resStream == null)
                 {
                     mod.Unregister("Found resource name '" + actualName + "' but stream was null.");
