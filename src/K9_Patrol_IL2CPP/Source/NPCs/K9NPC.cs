@@ -874,6 +874,8 @@ namespace K9_Patrol.Source.NPCs
             // Seed desiredSpeed at BaseSpeed so the first Follow tick has no ramp.
             _desiredSpeed = K9DogTuning.BaseSpeed;
 
+            // Idle is the field's default; leave it so the change below starts the idle clock and the wag.
+            _state = K9State.Following;
             ChangeState(K9State.Idle);
 
             EnsureAudioSource();
