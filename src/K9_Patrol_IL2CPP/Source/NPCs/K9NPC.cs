@@ -741,7 +741,7 @@ namespace K9_Patrol.Source.NPCs
             }
             if (_wagParamExists && settled && Time.time >= _nextWagAt)
             {
-                if ((Time.time - _idleSince) < SIT_AFTER_IDLE)
+                if ((Time.time - _idleSince) >= SIT_AFTER_IDLE)
                 {
                     _anim.SetTrigger(WagHash);
                 }
