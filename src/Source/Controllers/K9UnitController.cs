@@ -137,7 +137,6 @@ namespace K9_Patrol.Source.Controllers
                     _outsideSince = -1f;
                     if (_officerHasLeftStation)
                     {
-                        _outsideSince = -1f;
                         var aliveSeconds = Time.time - _spawnedAt;
                         if (aliveSeconds < 15f)
                             Logger.Warning($"K9 unit for officer {Officer.GetInstanceID()} ended after only {aliveSeconds:0.0}s, "
@@ -151,7 +150,6 @@ namespace K9_Patrol.Source.Controllers
                     }
                     if (Time.time - _spawnedAt > STATION_EXIT_GRACE)
                     {
-                        _outsideSince = -1f;
                         Logger.Debug($"Officer {Officer.GetInstanceID()} never left a station in {STATION_EXIT_GRACE}s; releasing the K9 unit.");
                         if (IsServer()) K9NetSync.ServerDespawn(Officer);
                         UnityEngine.Object.Destroy(gameObject);
