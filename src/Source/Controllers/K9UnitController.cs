@@ -252,8 +252,8 @@ namespace K9_Patrol.Source.Controllers
             {
                 if (dogRoot == null || Core.bundle == null) return;
 
-                Texture2D tex = K9Assets.LoadTexture("Assets/Bublisher/3D Stylized Animated Dogs Kit/Textures/3D Stylized Animated Dogs Kit - BaseColor_Custom.png");
-                Texture2D nrm = K9Assets.LoadTexture("Assets/Bublisher/3D Stylized Animated Dogs Kit/Textures/3D Stylized Animated Dogs Kit - Normal.png");
+                Texture2D tex = K9Assets.LoadTexture(K9Assets.AlbedoTexture);
+                Texture2D nrm = K9Assets.LoadTexture(K9Assets.NormalTexture);
                 Material bodyMat = MakeMaterial(tex, nrm);
                 if (bodyMat == null) return;
 
@@ -270,7 +270,7 @@ namespace K9_Patrol.Source.Controllers
                     {
                         if (harnessMat == null)
                         {
-                            harnessMat = MakeColourMaterial(new Color(0.10f, 0.10f, 0.12f), OCCLUDED_SNIFF_FACTOR);
+                            harnessMat = MakeColourMaterial(new Color(0.10f, 0.10f, 0.12f), 0.35f);
                             noseMat = MakeColourMaterial(new Color(0.90f, 0.78f, 0.16f), 0.20f);
                         }
                         if (harnessMat == null) continue;

@@ -21,14 +21,14 @@ namespace K9_Patrol.Source.NPCs
         private Animator _anim;
 
         // Hashed once so the per-frame animator calls avoid a string lookup.
-        private static readonly int SpeedHash      = Animator.StringToHash("speed");
-        private static readonly int IsWalkingHash  = Animator.StringToHash("isWalking");
-        private static readonly int IsTrackingHash = Animator.StringToHash("isTracking");
-        private static readonly int BarkHash       = Animator.StringToHash("bark");
-        private static readonly int SitHash        = Animator.StringToHash("sit");
-        private static readonly int WagHash        = Animator.StringToHash("wag");
-        private static readonly int AlertHash      = Animator.StringToHash("alert");
-        private static readonly int PlayRateHash   = Animator.StringToHash("playRate");
+        private static readonly int SpeedHash      = Animator.StringToHash(SpeedParamName);
+        private static readonly int IsWalkingHash  = Animator.StringToHash(IsWalkingParamName);
+        private static readonly int IsTrackingHash = Animator.StringToHash(IsTrackingParamName);
+        private static readonly int BarkHash       = Animator.StringToHash(BarkParamName);
+        private static readonly int SitHash        = Animator.StringToHash(SitParamName);
+        private static readonly int WagHash        = Animator.StringToHash(WagParamName);
+        private static readonly int AlertHash      = Animator.StringToHash(AlertParamName);
+        private static readonly int PlayRateHash   = Animator.StringToHash(PlayRateParamName);
 
         public enum K9State
         {
@@ -134,9 +134,9 @@ namespace K9_Patrol.Source.NPCs
             }
         }
 
-        public void TriggerBark() => Bark("K9_Patrol.Assets.Woof.mp3", false);
+        public void TriggerBark() => Bark(K9Audio.BarkResource, false);
 
-        public void TriggerAlert() => Bark("K9_Patrol.Assets.TheyHaveDrugs.mp3", true);
+        public void TriggerAlert() => Bark(K9Audio.AlertResource, true);
 
         private void Bark(string resource, bool priority)
         {
@@ -254,10 +254,10 @@ namespace K9_Patrol.Source.NPCs
             }
 
             EnsureAudioSource();
-            bool played = K9Audio.PlayOn(_audio, "K9_Patrol.Assets.Ow.mp3", 1f);
+            bool played = K9Audio.PlayOn(_audio, K9Audio.OwResource, 1f);
             if (!played)
             {
-                played = K9Audio.PlayAt("K9_Patrol.Assets.Ow.mp3", transform.position, 1f);
+                played = K9Audio.PlayAt(K9Audio.OwResource, transform.position, 1f);
             }
 
             if (played)
@@ -414,13 +414,13 @@ namespace K9_Patrol.Source.NPCs
                 switch (_state)
                 {
                     case K9State.Idle:
-                        if (dist > 2.6f || followersMoving)
+                        if (dist > FOLLOW_ENTER_DISTANCE || followersMoving)
                         {
                             ChangeState(K9State.Following);
                         }
                         break;
                     case K9State.Following:
-                        if (dist < 1.8f && !followersMoving)
+                        if (dist < FOLLOW_EXIT_DISTANCE && !followersMoving)
                         {
                             ChangeState(K9State.Idle);
                         }
@@ -763,7 +763,7 @@ namespace K9_Patrol.Source.NPCs
             // Damped update; fall back to the plain hash overload if it fails.
             try
             {
-                _anim.SetFloat("speed", normalized, 0.12f, Time.deltaTime);
+                _anim.SetFloat(SpeedParamName, normalized, 0.12f, Time.deltaTime);
             }
             catch
             {

@@ -69,9 +69,9 @@ internal static class K9Audio
     private static bool TryLoadFromBundle(string resourceName)
     {
         string path =
-            resourceName == BarkResource  ? "Assets/ModContent/K9/Audio/Woof.mp3"          :
-            resourceName == AlertResource ? "Assets/ModContent/K9/Audio/TheyHaveDrugs.mp3" :
-            resourceName == OwResource    ? "Assets/ModContent/K9/Audio/ow.mp3"            : null;
+            resourceName == BarkResource  ? K9Assets.BarkClip  :
+            resourceName == AlertResource ? K9Assets.AlertClip :
+            resourceName == OwResource    ? K9Assets.OwClip    : null;
         if (path == null) return false;
 
         var clip = K9Assets.LoadAudio(path);
