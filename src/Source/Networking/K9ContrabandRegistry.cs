@@ -162,7 +162,7 @@ namespace K9_Patrol.Source.Networking
         private static uint _seq;
 
         private static bool _lastCarrying;
-        private static byte _lastMinStealth = 255;
+        private static byte _lastMinStealth = K9ContrabandRegistry.NO_STEALTH;
         private static float _lastScent;
         // The first report is always sent, even when it says the default.
         private static bool _everPublished;
@@ -173,7 +173,7 @@ namespace K9_Patrol.Source.Networking
             _nextHeartbeat = 0f;
             _seq = 0;
             _lastCarrying = false;
-            _lastMinStealth = 255;
+            _lastMinStealth = K9ContrabandRegistry.NO_STEALTH;
             _lastScent = 0f;
             _everPublished = false;
         }

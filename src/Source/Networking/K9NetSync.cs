@@ -405,7 +405,7 @@ public static class K9NetSync
     /// </summary>
     private static void HandleEventFromPeer(byte kind, int officerId, string officerGuid)
     {
-        if (kind != 1) return;
+        if (kind != (byte)K9EventMessage.Kind.Yelp) return;
 
         var dog = FindLocalDog(officerId, officerGuid);
         if (dog == null)
@@ -488,7 +488,7 @@ public static class K9NetSync
             Logger.Debug("K9 yelp not broadcast: the officer has neither a network id nor a GUID yet.");
             return;
         }
-        K9SteamLink.BroadcastEvent(1, id, guid);
+        K9SteamLink.BroadcastEvent((byte)K9EventMessage.Kind.Yelp, id, guid);
     }
 
     internal static int OfficerId(PoliceOfficer officer)

@@ -40,7 +40,7 @@ namespace K9_Patrol.Source.Networking
         {
             // 2 | officerId~officerGuid~state~target | officerId~officerGuid~state~target | ...
             var sb = new StringBuilder();
-            sb.Append(2.ToString(K9Proto.Inv));
+            sb.Append(K9Proto.Version.ToString(K9Proto.Inv));
             foreach (Entry entry in Entries)
             {
                 sb.Append('|');
@@ -63,7 +63,7 @@ namespace K9_Patrol.Source.Networking
                 string text = Encoding.UTF8.GetString(data);
                 string[] parts = text.Split('|');
                 if (parts.Length < 1) return;
-                if (!K9Proto.TryVersion(parts[0], out int v) || v != 2) return;
+                if (!K9Proto.TryVersion(parts[0], out int v) || v != K9Proto.Version) return;
 
                 var list = new List<Entry>(parts.Length - 1);
                 for (int i = 1; i < parts.Length; i++)

@@ -56,7 +56,7 @@ internal static class K9SteamLink
                 Logger.Warning($"K9 could not load SteamNetworkLib ({exception.GetType().Name}: {exception.Message}). " +
                     "Multiplayer sync is off for this session. Install the package that MATCHES YOUR BUILD - ifBars-SteamNetworkLib_Mono for the Mono game, ifBars-SteamNetworkLib_Il2Cpp for the IL2CPP one. Single-player is completely unaffected.");
             else
-                Logger.Debug($"K9 Steam link not ready yet ({exception.GetType().Name}: {exception.Message}). Retrying every {15}s.");
+                Logger.Debug($"K9 Steam link not ready yet ({exception.GetType().Name}: {exception.Message}). Retrying every {RETRY_INTERVAL_HINT}s.");
         }
         return false;
     }

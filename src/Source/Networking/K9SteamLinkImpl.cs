@@ -325,8 +325,8 @@ namespace K9_Patrol.Source.Networking
         public void PublishModBeacon()
         {
             if (_client == null || !_client.IsInLobby) return;
-            _client.SetMyData(KEY_MOD, $"1.1.1/{K9Proto.Version}");
-            Logger.Debug($"K9 mod beacon published: 1.1.1/{K9Proto.Version}");
+            _client.SetMyData(KEY_MOD, $"{BuildVersion.Value}/{K9Proto.Version}");
+            Logger.Debug($"K9 mod beacon published: {BuildVersion.Value}/{K9Proto.Version}");
         }
 
         /// <summary>

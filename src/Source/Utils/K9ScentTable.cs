@@ -121,8 +121,8 @@ namespace K9_Patrol.Source.Utils
         private static readonly Dictionary<string, float> _hostOverrides =
             new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
 
-        private static float _hostDefaultProduct = 1.0f;
-        private static float _hostDefaultOther   = 0.5f;
+        private static float _hostDefaultProduct = DefaultSmellProduct;
+        private static float _hostDefaultOther   = DefaultSmellOther;
         private static float _hostBagWeight      = 1.0f;
 
         internal static bool UsingHostValues { get { return _hasHost; } }
@@ -360,8 +360,8 @@ namespace K9_Patrol.Source.Utils
             _hostSmell.Clear();
             _hostThrough.Clear();
             _hostOverrides.Clear();
-            _hostDefaultProduct = 1.0f;
-            _hostDefaultOther   = 0.5f;
+            _hostDefaultProduct = DefaultSmellProduct;
+            _hostDefaultOther   = DefaultSmellOther;
             _hostBagWeight      = 1.0f;
 
             Logger.Msg("K9 scent table cleared - back to your own K9Scents.cfg.");
