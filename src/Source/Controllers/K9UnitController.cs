@@ -198,7 +198,7 @@ namespace K9_Patrol.Source.Controllers
                     //    tracking forever.
                     if (_isSearchListenerActive && _currentSearchTarget != null)
                     {
-                        if (_currentSearchTargetIsActive)
+                        if (OfficerIsSearching)
                         {
                             _searchObservedActive = true;
                         }
@@ -225,7 +225,7 @@ namespace K9_Patrol.Source.Controllers
             }
         }
 
-        private bool _currentSearchTargetIsActive =>
+        private bool OfficerIsSearching =>
             Officer != null && Officer.BodySearchBehaviour != null && Officer.BodySearchBehaviour.Active;
 
         internal void FinalizeSetup()
@@ -263,7 +263,7 @@ namespace K9_Patrol.Source.Controllers
                 // Every renderer takes the textured body material, except the harness object, whose
                 // second material slot gets the gold colour and all others the dark harness colour.
                 Material harnessMat = null;
-                Material noseMat = null;
+                Material goldMat = null;
                 foreach (var r in dogRoot.GetComponentsInChildren<Renderer>(true))
                 {
                     if (r.gameObject.name == HarnessObjectName)
@@ -271,12 +271,12 @@ namespace K9_Patrol.Source.Controllers
                         if (harnessMat == null)
                         {
                             harnessMat = MakeColourMaterial(new Color(0.10f, 0.10f, 0.12f), 0.35f);
-                            noseMat = MakeColourMaterial(new Color(0.90f, 0.78f, 0.16f), 0.20f);
+                            goldMat = MakeColourMaterial(new Color(0.90f, 0.78f, 0.16f), 0.20f);
                         }
                         if (harnessMat == null) continue;
                         var mats = r.sharedMaterials;
                         for (int i = 0; i < mats.Length; i++)
-                            mats[i] = i == 1 ? noseMat : harnessMat;
+                            mats[i] = i == 1 ? goldMat : harnessMat;
                         r.sharedMaterials = mats;
                     }
                     else
@@ -452,7 +452,7 @@ namespace K9_Patrol.Source.Controllers
                 float distSq = (Officer.transform.position - p.transform.position).sqrMagnitude;
                 if (distSq > bestDistSq) continue;
 
-                if (!HasDrugsCached(p)) continue;
+                if (!HasContraband(p)) continue;
 
                 // The player's scent scales the sniff radius; a wall in the way shrinks it further.
                 float factor = K9ContrabandRegistry.SniffRadiusFactor(p);
@@ -692,7 +692,7 @@ namespace K9_Patrol.Source.Controllers
         }
 
         // Detection asks the contraband registry whether the player carries contraband.
-        private bool HasDrugsCached(Player p) => K9ContrabandRegistry.HasContraband(p, Officer);
+        private bool HasContraband(Player p) => K9ContrabandRegistry.HasContraband(p, Officer);
 
         private void OnDestroy()
         {

@@ -402,7 +402,7 @@ namespace K9_Patrol.Source.NPCs
             Vector3 officerPos = _officer.transform.position;
             float dist = Vector3.Distance(transform.position, officerPos);
             float verticalDelta = Mathf.Abs(transform.position.y - officerPos.y);
-            bool followersMoving = HandlerIsMoving(officerPos);
+            bool handlerMoving = HandlerIsMoving(officerPos);
 
             // State transitions.
             if (_pursuitTarget != null)
@@ -414,13 +414,13 @@ namespace K9_Patrol.Source.NPCs
                 switch (_state)
                 {
                     case K9State.Idle:
-                        if (dist > FOLLOW_ENTER_DISTANCE || followersMoving)
+                        if (dist > FOLLOW_ENTER_DISTANCE || handlerMoving)
                         {
                             ChangeState(K9State.Following);
                         }
                         break;
                     case K9State.Following:
-                        if (dist < FOLLOW_EXIT_DISTANCE && !followersMoving)
+                        if (dist < FOLLOW_EXIT_DISTANCE && !handlerMoving)
                         {
                             ChangeState(K9State.Idle);
                         }
@@ -587,7 +587,7 @@ namespace K9_Patrol.Source.NPCs
         private const float STALL_TIMEOUT = 1.5f;
         private const float STALL_SPEED = 0.05f;
         private float _stalledSince = -1f;
-        private bool _offMeshReported = false;
+        private bool _stallReported = false;
         private Vector3 _lastHandlerPos = new Vector3(float.NaN, float.NaN, float.NaN);
 
         private bool IsStalled()
@@ -611,9 +611,9 @@ namespace K9_Patrol.Source.NPCs
                 if (_stalledSince >= 0f)
                 {
                     _stalledSince = -1f;
-                    if (_offMeshReported)
+                    if (_stallReported)
                     {
-                        _offMeshReported = false;
+                        _stallReported = false;
                         Logger.Debug("K9 dog is moving again.");
                     }
                 }
@@ -631,9 +631,9 @@ namespace K9_Patrol.Source.NPCs
                 return false;
             }
 
-            if (!_offMeshReported)
+            if (!_stallReported)
             {
-                _offMeshReported = true;
+                _stallReported = true;
                 Logger.Warning("K9 dog is STUCK - it wants to move at "
                     + _desiredSpeed.ToString("0.0") + " m/s and is not moving at all. "
                     + "onNavMesh=" + _agent.isOnNavMesh
@@ -858,9 +858,9 @@ namespace K9_Patrol.Source.NPCs
             }
         }
 
-        public void Initialize(PoliceOfficer officerGO, NavMeshAgent agent, Animator animator)
+        public void Initialize(PoliceOfficer officer, NavMeshAgent agent, Animator animator)
         {
-            _officer = officerGO;
+            _officer = officer;
             _agent = agent;
             _anim = animator;
 

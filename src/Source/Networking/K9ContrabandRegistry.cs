@@ -338,15 +338,15 @@ namespace K9_Patrol.Source.Networking
 
         private static StorageEntity[] Containers(Player local)
         {
-            bool dead = _containers != null && _containersFor == local && Time.time < _containersFreshUntil;
-            if (dead && _containers != null)
+            bool fresh = _containers != null && _containersFor == local && Time.time < _containersFreshUntil;
+            if (fresh && _containers != null)
             {
                 foreach (var cached in _containers)
                 {
-                    if (cached == null) { dead = false; break; }
+                    if (cached == null) { fresh = false; break; }
                 }
             }
-            if (!dead)
+            if (!fresh)
             {
                 try
                 {

@@ -189,8 +189,8 @@ internal static class K9Audio
                 yield break;
             }
 
-            using (var out_ = File.Create(cachePath))
-                src.CopyTo(out_);
+            using (var cacheFile = File.Create(cachePath))
+                src.CopyTo(cacheFile);
         }
         catch (Exception ex)
         {

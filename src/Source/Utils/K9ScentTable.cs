@@ -745,7 +745,7 @@ namespace K9_Patrol.Source.Utils
                 if (format < FileFormat) _formatUpgraded = true;
 
                 bool pre2Format = format < 2;       // old percentage-hidden packaging
-                bool pre3Format = format <= SMELL_REKEY_FORMAT;  // per-item [smell]
+                bool perItemSmellFormat = format <= SMELL_REKEY_FORMAT;  // per-item [smell]
 
                 string section = string.Empty;
 
@@ -762,7 +762,7 @@ namespace K9_Patrol.Source.Utils
                     return;
                 }
 
-                if (pre3Format)
+                if (perItemSmellFormat)
                 {
                     Logger.Warning(
                         "K9 K9Scents.cfg lists a smell per ITEM and now lists one per KIND - 'Weed' " +
@@ -805,9 +805,9 @@ namespace K9_Patrol.Source.Utils
                         _through[id] = f;
                     else if (section == SecItems)
                         _overrides[id] = f;
-                    else if (section == SecSmell && !pre3Format)
+                    else if (section == SecSmell && !perItemSmellFormat)
                         _smell[id]   = f;
-                    // else: a pre-format-3 [smell] - see the warning above.
+                    // else: a per-item [smell] - see the warning above.
                 }
 
                 Logger.Debug(
