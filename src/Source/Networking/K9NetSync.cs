@@ -239,7 +239,7 @@ public static class K9NetSync
 
     private static void PruneDeadOfficers()
     {
-        List<int> doomed = null!;
+        List<int> doomed = null;
         foreach (var pair in _serverState)
         {
             var officer = FindOfficer(pair.Key, pair.Value.OfficerGuid);
@@ -336,7 +336,7 @@ public static class K9NetSync
         }
 
         // Anything this client still shows that the host no longer lists is gone.
-        List<int> stale = null!;
+        List<int> stale = null;
         foreach (var id in _clientDogs.Keys)
         {
             if (!seen.Contains(id)) (stale ??= new List<int>()).Add(id);
@@ -382,7 +382,7 @@ public static class K9NetSync
         if (!_clientDogs.TryGetValue(officerId, out var dog) || dog == null) return;
 
         // Resolve the named target through the client's own player cache.
-        Player target = null!;
+        Player target = null;
         if (state is (byte)K9NetState.Tracking
                  or (byte)K9NetState.Investigating
                  or (byte)K9NetState.Searching
@@ -428,7 +428,7 @@ public static class K9NetSync
                 if (dog == null || dog._officer == null) continue;
                 if (officerId != 0 && OfficerId(dog._officer) == officerId) return dog;
             }
-            if (string.IsNullOrEmpty(officerGuid)) return null!;
+            if (string.IsNullOrEmpty(officerGuid)) return null;
             foreach (var dog in K9NPC.Live)
             {
                 if (dog == null || dog._officer == null) continue;
@@ -436,7 +436,7 @@ public static class K9NetSync
             }
         }
         catch { }
-        return null!;
+        return null;
     }
 
     private static void ClientDespawn(int officerId)
@@ -548,12 +548,12 @@ public static class K9NetSync
             }
         }
         catch { }
-        return null!;
+        return null;
     }
 
     private static Player FindPlayer(string playerCode)
     {
-        if (string.IsNullOrEmpty(playerCode)) return null!;
+        if (string.IsNullOrEmpty(playerCode)) return null;
         try
         {
             foreach (var player in K9Manager.PlayerCache)
@@ -562,7 +562,7 @@ public static class K9NetSync
             }
         }
         catch { }
-        return null!;
+        return null;
     }
 
     private readonly struct UnitState

@@ -21,7 +21,7 @@ namespace K9_Patrol.Source.Networking
         private const string KEY_SCENTS = "k9p.scents";
         private const string KEY_MOD = "k9p.mod";
 
-        private SteamNetworkClient? _client;
+        private SteamNetworkClient _client;
         private string _localPlayerCode = string.Empty;
         private string _lastTuningSeen = string.Empty;
         private string _lastScentsSeen = string.Empty;
@@ -191,10 +191,10 @@ namespace K9_Patrol.Source.Networking
             _client = null;
         }
 
-        private void HandleLobbyJoined(object? s, LobbyJoinedEventArgs e) => OnJoinedAnyLobby();
-        private void HandleLobbyCreated(object? s, LobbyCreatedEventArgs e) => OnJoinedAnyLobby();
+        private void HandleLobbyJoined(object s, LobbyJoinedEventArgs e) => OnJoinedAnyLobby();
+        private void HandleLobbyCreated(object s, LobbyCreatedEventArgs e) => OnJoinedAnyLobby();
 
-        private void HandleLobbyLeft(object? s, LobbyLeftEventArgs e)
+        private void HandleLobbyLeft(object s, LobbyLeftEventArgs e)
         {
             K9DogTuning.Clear();
             // The scent table belongs to the lobby that set it.
@@ -206,7 +206,7 @@ namespace K9_Patrol.Source.Networking
 
         private void OnJoinedAnyLobby()
         {
-            try { _localPlayerCode = _client!.LocalPlayerId64.ToString(K9Proto.Inv); }
+            try { _localPlayerCode = _client.LocalPlayerId64.ToString(K9Proto.Inv); }
             catch { }
 
             // Announce that this machine runs K9.
@@ -221,14 +221,14 @@ namespace K9_Patrol.Source.Networking
                                "FishNet's answer is the one being used. If K9 behaves oddly in this session, start here.");
         }
 
-        private void HandleMemberJoined(object? s, MemberJoinedEventArgs e)
+        private void HandleMemberJoined(object s, MemberJoinedEventArgs e)
         {
             if (!K9Net.IsServer()) return;
             Logger.Debug("K9: member joined (" + SafeName(e) + "); host will re-publish keys and snapshot.");
             K9NetSync.OnMemberJoinedServerSide();
         }
 
-        private void HandleLobbyDataChanged(object? s, LobbyDataChangedEventArgs e)
+        private void HandleLobbyDataChanged(object s, LobbyDataChangedEventArgs e)
         {
             try
             {
@@ -248,7 +248,7 @@ namespace K9_Patrol.Source.Networking
             {
                 // Data can lag the join event, so the tuning and scent keys are
                 // applied again on LobbyDataChanged as well.
-                string proto = _client!.GetLobbyData(KEY_PROTO);
+                string proto = _client.GetLobbyData(KEY_PROTO);
                 if (!string.IsNullOrEmpty(proto) && K9Proto.TryVersion(proto, out int remote) && remote != K9Proto.Version)
                 {
                     Logger.Warning($"K9 PROTOCOL MISMATCH: this machine speaks {K9Proto.Version}, the host speaks {remote}. " +
@@ -354,7 +354,7 @@ namespace K9_Patrol.Source.Networking
             var host = _client.GetHostMember();
             if (host == null) { Logger.Debug("K9 contraband: no host member yet."); return; }
             var msg = new K9ContrabandMessage(seq, flags, minStealth, scent);
-            Task<bool>? task = _client.P2PManager.SendMessageAsync(host.SteamId, msg, CHANNEL, EP2PSend.k_EP2PSendReliable);
+            Task<bool> task = _client.P2PManager.SendMessageAsync(host.SteamId, msg, CHANNEL, EP2PSend.k_EP2PSendReliable);
             if (task != null)
                 task.ContinueWith(x => { if (x.IsFaulted) Logger.Debug("K9 contraband send faulted: " + x.Exception?.GetBaseException().Message); },
                                   System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
@@ -464,8 +464,8 @@ namespace K9_Patrol.Source.Networking
                 if (msg == null || !msg.Accepted) { WarnProtoOnce(sender, K9SnapshotMessage.TypeName); return; }
                 if (K9Net.IsServer()) return;
                 if (!IsFromHost(sender)) { WarnImpostorOnce(sender, K9SnapshotMessage.TypeName); return; }
-                var list = new List<K9SnapshotEntry>(msg.Entries!.Count);
-                foreach (var w in msg.Entries!)
+                var list = new List<K9SnapshotEntry>(msg.Entries.Count);
+                foreach (var w in msg.Entries)
                     list.Add(new K9SnapshotEntry { OfficerId = w.OfficerId, OfficerGuid = w.OfficerGuid, State = w.State, TargetPlayerCode = w.TargetPlayerCode });
                 K9SteamLink.OnSnapshot?.Invoke(list);
             }
