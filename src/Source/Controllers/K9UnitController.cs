@@ -12,7 +12,6 @@ using K9_Patrol.Source.NPCs;
 using K9_Patrol.Source.Utils;
 using MelonLoader;
 using UnityEngine;
-using K9Net = K9_Patrol.Source.Utils.K9Net;
 
 namespace K9_Patrol.Source.Controllers
 {
@@ -426,8 +425,8 @@ namespace K9_Patrol.Source.Controllers
         /// Rate limit on the detection log, per player and per outcome.
         /// </summary>
         private const float DETECTION_LOG_INTERVAL = 5f;
-        private static readonly System.Collections.Generic.Dictionary<int, (bool inRange, float at)> _lastDetectionLog =
-            new System.Collections.Generic.Dictionary<int, (bool inRange, float at)>();
+        private static readonly Dictionary<int, (bool inRange, float at)> _lastDetectionLog =
+            new Dictionary<int, (bool inRange, float at)>();
 
         private void TryDetectAndAct()
         {
@@ -460,7 +459,7 @@ namespace K9_Patrol.Source.Controllers
                 bool occluded = IsOccludedFrom(p);
                 if (occluded) effective *= OCCLUDED_SNIFF_FACTOR;
                 bool inRange = distSq <= effective * effective;
-                LogDetection(p, UnityEngine.Mathf.Sqrt(distSq), factor, effective, occluded, inRange);
+                LogDetection(p, Mathf.Sqrt(distSq), factor, effective, occluded, inRange);
                 if (!inRange) continue;
                 bestDistSq = distSq;
                 bestCandidate = p;

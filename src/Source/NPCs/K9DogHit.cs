@@ -2,6 +2,7 @@ using System;
 using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.Combat;
+using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Responses;
 using Il2CppScheduleOne.Police;
@@ -56,7 +57,7 @@ namespace K9_Patrol.Source.NPCs
                 }
 
                 var target = AccessTools.Method(
-                    typeof(Il2CppScheduleOne.Combat.PhysicsDamageable), "ReceiveImpact");
+                    typeof(PhysicsDamageable), "ReceiveImpact");
                 if (target == null)
                 {
                     Logger.Warning("K9DogHit: PhysicsDamageable.ReceiveImpact not found - the game's " +
@@ -82,8 +83,8 @@ namespace K9_Patrol.Source.NPCs
         /// ReceiveImpact fires for every damageable in the scene. Only a hit on an object that
         /// carries a K9NPC is handled here.
         /// </summary>
-        private static void ReceiveImpactPostfix(Il2CppScheduleOne.Combat.PhysicsDamageable __instance,
-                                                 Il2CppScheduleOne.Combat.Impact impact)
+        private static void ReceiveImpactPostfix(PhysicsDamageable __instance,
+                                                 Impact impact)
         {
             try
             {
@@ -216,12 +217,12 @@ namespace K9_Patrol.Source.NPCs
             _masksChecked = true;
             try
             {
-                if (!Il2CppScheduleOne.DevUtilities.NetworkSingleton<CombatManager>.InstanceExists)
+                if (!NetworkSingleton<CombatManager>.InstanceExists)
                 {
                     _masksChecked = false;
                     return;
                 }
-                var combat = Il2CppScheduleOne.DevUtilities.NetworkSingleton<CombatManager>.Instance;
+                var combat = NetworkSingleton<CombatManager>.Instance;
                 if (combat == null)
                 {
                     _masksChecked = false;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
 using Il2CppScheduleOne.Combat;
@@ -14,8 +15,7 @@ namespace K9_Patrol.Source.NPCs
         public K9NPC(IntPtr ptr) : base(ptr) { }
         private static float AnimSpeedScale => Mathf.Max(0.05f, K9Config.DogAnimationSpeedScale.Value);
 
-        internal static readonly System.Collections.Generic.List<K9NPC> Live =
-            new System.Collections.Generic.List<K9NPC>();
+        internal static readonly List<K9NPC> Live = new List<K9NPC>();
 
         private NavMeshAgent _agent;
         private Animator _anim;

@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 using UnityEngine;
 using Il2CppScheduleOne.Core.Items.Framework;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.Police;
 using Il2CppScheduleOne.Storage;
+using K9_Patrol.Source.Utils;
 
 namespace K9_Patrol.Source.Networking
 {
@@ -79,7 +82,7 @@ namespace K9_Patrol.Source.Networking
             _staleWarned.Clear();
         }
 
-        internal static bool HasContraband(Player player, Il2CppScheduleOne.Police.PoliceOfficer officer)
+        internal static bool HasContraband(Player player, PoliceOfficer officer)
         {
             if (player == null) return false;
             string code = PlayerCodeOf(player);
@@ -93,8 +96,7 @@ namespace K9_Patrol.Source.Networking
                                    $"either their K9 Patrol is not running or its packets are not arriving.");
                 return false;
             }
-            if (!r.Carrying) return false;
-            return true;
+            return r.Carrying;
         }
 
         /// <summary>
@@ -108,7 +110,7 @@ namespace K9_Patrol.Source.Networking
             if (string.IsNullOrEmpty(code)) return 0f;
             if (!_byPlayerCode.TryGetValue(code, out Report r)) return 0f;
             if (Time.unscaledTime - r.ReceivedAt > STALE_AFTER) return 0f;
-            return K9_Patrol.Source.Utils.K9ScentTable.RadiusMultiplier(r.Scent);
+            return K9ScentTable.RadiusMultiplier(r.Scent);
         }
 
         /// <summary>What this player's last report said about how strong a trail he leaves; 0 when K9 has
@@ -208,7 +210,7 @@ namespace K9_Patrol.Source.Networking
 
             K9ContrabandRegistry.Submit(code, _seq, carrying, minStealth, scent);
             // A client also tells the host.
-            if (!K9_Patrol.Source.Utils.K9Net.IsServer() && K9SteamLink.Available && K9SteamLink.IsInLobby)
+            if (!K9Net.IsServer() && K9SteamLink.Available && K9SteamLink.IsInLobby)
             {
                 byte carry = (byte)(carrying ? 1 : 0);
                 K9SteamLink.SendContrabandToHost(_seq, carry, minStealth, scent);
@@ -224,9 +226,9 @@ namespace K9_Patrol.Source.Networking
             internal float Scent;
         }
 
-        private static readonly string SlotLinePrefix = System.Environment.NewLine + "    ";
+        private static readonly string SlotLinePrefix = Environment.NewLine + "    ";
 
-        private static void ScoreSlot(ItemSlot slot, ref ScanTotals totals, float weight, string where, int index, System.Text.StringBuilder log)
+        private static void ScoreSlot(ItemSlot slot, ref ScanTotals totals, float weight, string where, int index, StringBuilder log)
         {
             var instance = slot?.ItemInstance;
             if (instance == null) return;
@@ -234,7 +236,7 @@ namespace K9_Patrol.Source.Networking
             int quantity = Mathf.Max(1, instance.Quantity);
             string suffix = weight < 1f ? $" x {weight:0.##} contained" : "";
 
-            var product = K9_Patrol.Source.Utils.K9Cast.AsProduct(instance);
+            var product = K9Cast.AsProduct(instance);
             if (product != null)
             {
                 totals.Carrying = true;
@@ -246,12 +248,12 @@ namespace K9_Patrol.Source.Networking
                 string packagingId = applied == null ? "(none)" : applied.ID;
                 int units = applied == null ? 1 : Mathf.Max(1, applied.Quantity);
                 int perChild = quantity * units;
-                float bump = K9_Patrol.Source.Utils.K9ScentTable.SmellOf(product.ID, true);
-                float smell = bump * perChild * K9_Patrol.Source.Utils.K9ScentTable.PackagingMultiplier(packagingId) * weight;
+                float bump = K9ScentTable.SmellOf(product.ID, true);
+                float smell = bump * perChild * K9ScentTable.PackagingMultiplier(packagingId) * weight;
                 totals.Scent += smell;
 
                 if (log != null) log.Append(SlotLinePrefix).Append($"{where} {index}: {product.ID} x{quantity} in '{packagingId}' " +
-                    $"({units}/pack = {perChild} units) smell {bump:0.###} x {K9_Patrol.Source.Utils.K9ScentTable.PackagingMultiplier(packagingId):0.##} hidden{suffix} -> {smell:0.###}");
+                    $"({units}/pack = {perChild} units) smell {bump:0.###} x {K9ScentTable.PackagingMultiplier(packagingId):0.##} hidden{suffix} -> {smell:0.###}");
                 return;
             }
 
@@ -262,7 +264,7 @@ namespace K9_Patrol.Source.Networking
             totals.Carrying = true;
             totals.MinStealth = 0;
 
-            float looseSmell = K9_Patrol.Source.Utils.K9ScentTable.SmellOf(def.ID, false);
+            float looseSmell = K9ScentTable.SmellOf(def.ID, false);
             float looseTotal = looseSmell * quantity * weight;
             totals.Scent += looseTotal;
 
@@ -273,9 +275,9 @@ namespace K9_Patrol.Source.Networking
         private static void Scan(out bool carrying, out byte minStealth, out float scent)
         {
             var totals = new ScanTotals { Carrying = false, MinStealth = K9ContrabandRegistry.NO_STEALTH, Scent = 0f };
-            K9_Patrol.Source.Utils.K9ScentTable.DiscoverOnce();
+            K9ScentTable.DiscoverOnce();
             bool verbose = K9Config.DebugLogging.Value;
-            System.Text.StringBuilder log = verbose ? new System.Text.StringBuilder() : null;
+            StringBuilder log = verbose ? new StringBuilder() : null;
 
             try
             {
@@ -304,13 +306,13 @@ namespace K9_Patrol.Source.Networking
             if (verbose && log != null && log.Length > 0)
                 Logger.Debug($"K9 scent scan: total {scent:0.###} " +
                     $"(full radius at {K9Config.ScentFullRadiusScore.Value:0.##}, " +
-                    $"so x{K9_Patrol.Source.Utils.K9ScentTable.RadiusMultiplier(scent):0.##} of SniffRadius)" + log);
+                    $"so x{K9ScentTable.RadiusMultiplier(scent):0.##} of SniffRadius)" + log);
         }
 
         // The containers the local player carries, weighted by K9ScentTable.BackpackWeight.
-        private static void ScanContainers(ref ScanTotals totals, System.Text.StringBuilder log)
+        private static void ScanContainers(ref ScanTotals totals, StringBuilder log)
         {
-            float backpackWeight = K9_Patrol.Source.Utils.K9ScentTable.BackpackWeight;
+            float backpackWeight = K9ScentTable.BackpackWeight;
             if (backpackWeight <= 0f) return;
 
             var local = SafeLocalPlayer();
@@ -351,12 +353,12 @@ namespace K9_Patrol.Source.Networking
                 try
                 {
                     _containers = local == null
-                        ? System.Array.Empty<StorageEntity>()
+                        ? Array.Empty<StorageEntity>()
                         : (StorageEntity[])local.GetComponentsInChildren<StorageEntity>(true);
                 }
-                catch { _containers = System.Array.Empty<StorageEntity>(); }
+                catch { _containers = Array.Empty<StorageEntity>(); }
                 // A null result is treated as empty.
-                if (_containers == null) _containers = System.Array.Empty<StorageEntity>();
+                if (_containers == null) _containers = Array.Empty<StorageEntity>();
                 _containersFor = local;
                 _containersFreshUntil = Time.time + CONTAINER_RESCAN_INTERVAL;
             }

@@ -90,7 +90,7 @@ public static class K9NetSync
     /// <summary>
     /// Broadcast a state transition the host has already applied locally.
     /// </summary>
-    public static void ServerState(PoliceOfficer officer, K9NetState state, Il2CppScheduleOne.PlayerScripts.Player target)
+    public static void ServerState(PoliceOfficer officer, K9NetState state, Player target)
     {
         if (!IsServer || officer == null) return;
         var officerId = OfficerId(officer);

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
 using System.Threading.Tasks;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSteamworks;
@@ -40,7 +42,7 @@ namespace K9_Patrol.Source.Networking
         {
             // Receive only K9's own channel. The default send type is reliable
             // so an ordinary send is never silently downgraded.
-            var rules = new SteamNetworkLib.Core.NetworkRules
+            var rules = new NetworkRules
             {
                 MinReceiveChannel = CHANNEL,
                 MaxReceiveChannel = CHANNEL,
@@ -159,7 +161,7 @@ namespace K9_Patrol.Source.Networking
             {
                 uint n;
                 CSteamID s;
-                uint cap = (uint)(size == 0 ? 1 : size > MAX_PACKET_BYTES ? MAX_PACKET_BYTES : size);
+                uint cap = size == 0 ? 1 : size > MAX_PACKET_BYTES ? MAX_PACKET_BYTES : size;
                 var sink = new Il2CppStructArray<byte>(cap);
                 SteamNetworking.ReadP2PPacket(sink, cap, out n, out s, CHANNEL);
             }
@@ -308,7 +310,7 @@ namespace K9_Patrol.Source.Networking
                 if (parts.Length != 7) return $"(unrecognised, {payload.Length} chars)";
                 // Counts of '~' in the last three fields.
                 return $"{ CountOf(parts[4]) }/{ CountOf(parts[5]) }/{ CountOf(parts[6]) } " +
-                       $"({System.Text.Encoding.UTF8.GetByteCount(payload)} bytes)";
+                       $"({Encoding.UTF8.GetByteCount(payload)} bytes)";
             }
             catch { return "(undescribable)"; }
         }
@@ -357,7 +359,7 @@ namespace K9_Patrol.Source.Networking
             Task<bool> task = _client.P2PManager.SendMessageAsync(host.SteamId, msg, CHANNEL, EP2PSend.k_EP2PSendReliable);
             if (task != null)
                 task.ContinueWith(x => { if (x.IsFaulted) Logger.Debug("K9 contraband send faulted: " + x.Exception?.GetBaseException().Message); },
-                                  System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
+                                  TaskContinuationOptions.OnlyOnFaulted);
             Logger.Debug($"K9 contraband published seq={seq} flags={flags} minStealth={minStealth} scent={scent:0.###} -> host {host.SteamId64}");
         }
 
@@ -497,7 +499,7 @@ namespace K9_Patrol.Source.Networking
     {
         internal const int Version = 2;
         internal static bool TryVersion(string s, out int v) =>
-            int.TryParse(s, System.Globalization.NumberStyles.Integer, Inv, out v);
+            int.TryParse(s, NumberStyles.Integer, Inv, out v);
         internal static readonly System.Globalization.CultureInfo Inv =
             System.Globalization.CultureInfo.InvariantCulture;
     }
@@ -528,7 +530,7 @@ namespace K9_Patrol.Source.Networking
                 Flags.ToString(K9Proto.Inv) + '|' +
                 MinStealth.ToString(K9Proto.Inv) + '|' +
                 Scent.ToString("0.###", K9Proto.Inv);
-            return System.Text.Encoding.UTF8.GetBytes(s);
+            return Encoding.UTF8.GetBytes(s);
         }
 
         public override void Deserialize(byte[] data)
@@ -536,13 +538,13 @@ namespace K9_Patrol.Source.Networking
             Accepted = false;
             try
             {
-                string[] p = System.Text.Encoding.UTF8.GetString(data).Split('|');
+                string[] p = Encoding.UTF8.GetString(data).Split('|');
                 if (p.Length != 5) return;
                 if (!K9Proto.TryVersion(p[0], out int v) || v != K9Proto.Version) return;
-                if (!uint.TryParse(p[1], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out uint seq)) return;
-                if (!byte.TryParse(p[2], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out byte fl)) return;
-                if (!byte.TryParse(p[3], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out byte ms)) return;
-                if (!float.TryParse(p[4], System.Globalization.NumberStyles.Float, K9Proto.Inv, out float sc)) return;
+                if (!uint.TryParse(p[1], NumberStyles.Integer, K9Proto.Inv, out uint seq)) return;
+                if (!byte.TryParse(p[2], NumberStyles.Integer, K9Proto.Inv, out byte fl)) return;
+                if (!byte.TryParse(p[3], NumberStyles.Integer, K9Proto.Inv, out byte ms)) return;
+                if (!float.TryParse(p[4], NumberStyles.Float, K9Proto.Inv, out float sc)) return;
                 Seq = seq; Flags = fl; MinStealth = ms; Scent = sc; Accepted = true;
             }
             catch { }
@@ -580,7 +582,7 @@ namespace K9_Patrol.Source.Networking
                 OfficerGuid + '|' +
                 State.ToString(K9Proto.Inv) + '|' +
                 TargetPlayerCode;
-            return System.Text.Encoding.UTF8.GetBytes(s);
+            return Encoding.UTF8.GetBytes(s);
         }
 
         public override void Deserialize(byte[] data)
@@ -588,12 +590,12 @@ namespace K9_Patrol.Source.Networking
             Accepted = false;
             try
             {
-                string[] p = System.Text.Encoding.UTF8.GetString(data).Split('|');
+                string[] p = Encoding.UTF8.GetString(data).Split('|');
                 if (p.Length != 6) return;
                 if (!K9Proto.TryVersion(p[0], out int v) || v != K9Proto.Version) return;
-                if (!byte.TryParse(p[1], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out byte op)) return;
-                if (!int.TryParse(p[2], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out int oid)) return;
-                if (!byte.TryParse(p[4], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out byte st)) return;
+                if (!byte.TryParse(p[1], NumberStyles.Integer, K9Proto.Inv, out byte op)) return;
+                if (!int.TryParse(p[2], NumberStyles.Integer, K9Proto.Inv, out int oid)) return;
+                if (!byte.TryParse(p[4], NumberStyles.Integer, K9Proto.Inv, out byte st)) return;
                 OpCode = op; OfficerId = oid; OfficerGuid = p[3]; State = st; TargetPlayerCode = p[5]; Accepted = true;
             }
             catch { }
@@ -626,7 +628,7 @@ namespace K9_Patrol.Source.Networking
                 KindCode.ToString(K9Proto.Inv) + '|' +
                 OfficerId.ToString(K9Proto.Inv) + '|' +
                 OfficerGuid;
-            return System.Text.Encoding.UTF8.GetBytes(s);
+            return Encoding.UTF8.GetBytes(s);
         }
 
         public override void Deserialize(byte[] data)
@@ -634,11 +636,11 @@ namespace K9_Patrol.Source.Networking
             Accepted = false;
             try
             {
-                string[] p = System.Text.Encoding.UTF8.GetString(data).Split('|');
+                string[] p = Encoding.UTF8.GetString(data).Split('|');
                 if (p.Length != 4) return;
                 if (!K9Proto.TryVersion(p[0], out int v) || v != K9Proto.Version) return;
-                if (!byte.TryParse(p[1], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out byte k)) return;
-                if (!int.TryParse(p[2], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out int oid)) return;
+                if (!byte.TryParse(p[1], NumberStyles.Integer, K9Proto.Inv, out byte k)) return;
+                if (!int.TryParse(p[2], NumberStyles.Integer, K9Proto.Inv, out int oid)) return;
                 KindCode = k; OfficerId = oid; OfficerGuid = p[3]; Accepted = true;
             }
             catch { }

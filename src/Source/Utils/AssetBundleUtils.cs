@@ -116,7 +116,7 @@ namespace K9_Patrol.Source.Utils
             }
         }
 
-        private static readonly Core mod = MelonLoader.MelonAssembly.FindMelonInstance<Core>();
+        private static readonly Core mod = MelonAssembly.FindMelonInstance<Core>();
         private static readonly MelonAssembly melonAssembly = mod.MelonAssembly;
     }
 }

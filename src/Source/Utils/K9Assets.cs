@@ -1,3 +1,5 @@
+using System;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
 namespace K9_Patrol.Source.Utils
@@ -40,22 +42,22 @@ namespace K9_Patrol.Source.Utils
         /// Loads an audio clip from the bundle, matched by file name regardless of folder
         /// and case. Returns null if the clip is not found.
         /// </summary>
-        internal static UnityEngine.AudioClip LoadAudio(string path)
+        internal static AudioClip LoadAudio(string path)
         {
             if (Core.bundle == null) return null;
             try
             {
-                Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStringArray all = Core.bundle.GetAllAssetNames();
+                Il2CppStringArray all = Core.bundle.GetAllAssetNames();
                 if (all == null) return null;
                 string wantedFile = path.Substring(path.LastIndexOf('/') + 1);
                 foreach (string n in all)
                 {
                     string nFile = n.Substring(n.LastIndexOf('/') + 1);
-                    if (string.Equals(nFile, wantedFile, System.StringComparison.OrdinalIgnoreCase))
-                        return Core.bundle.LoadAsset<UnityEngine.AudioClip>(n);
+                    if (string.Equals(nFile, wantedFile, StringComparison.OrdinalIgnoreCase))
+                        return Core.bundle.LoadAsset<AudioClip>(n);
                 }
             }
-            catch (System.Exception e) { Logger.Debug("K9Assets.LoadAudio('" + path + "') failed: " + e.Message); }
+            catch (Exception e) { Logger.Debug("K9Assets.LoadAudio('" + path + "') failed: " + e.Message); }
             return null;
         }
     }

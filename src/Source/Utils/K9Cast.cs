@@ -14,7 +14,7 @@ internal static class K9Cast
 {
     internal static ProductItemInstance AsProduct(ItemInstance item)
     {
-        if ((object)item == null) return null;
+        if (item == null) return null;
         return item.TryCast<ProductItemInstance>();
     }
 

@@ -10,7 +10,7 @@ namespace K9_Patrol.Source.Utils;
 /// </summary>
 internal static class K9Net
 {
-    private static Il2CppFishNet.Managing.NetworkManager _nm;
+    private static NetworkManager _nm;
 
     private static float _nextResolveAt;
     private const float RESOLVE_INTERVAL = 1f;

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using Il2CppScheduleOne;
+using Il2CppScheduleOne.Core.Items.Framework;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Product;
@@ -134,7 +135,7 @@ namespace K9_Patrol.Source.Utils
         {
             get
             {
-                return UnityEngine.Mathf.Clamp01(_hasHost ? _hostBagWeight : LocalBackpackWeight);
+                return Mathf.Clamp01(_hasHost ? _hostBagWeight : LocalBackpackWeight);
             }
         }
 
@@ -150,7 +151,7 @@ namespace K9_Patrol.Source.Utils
                 EnsureLoaded();
                 float w;
                 return _containers.TryGetValue(BackpackKey, out w)
-                    ? UnityEngine.Mathf.Clamp01(w)
+                    ? Mathf.Clamp01(w)
                     : 1.0f;
             }
         }
@@ -298,13 +299,13 @@ namespace K9_Patrol.Source.Utils
 
                 // Clamp every received value so a bad host value cannot make
                 // the score calculation misbehave.
-                foreach (KeyValuePair<string, float> kv in smell)     _hostSmell[kv.Key]     = UnityEngine.Mathf.Clamp(kv.Value, 0f, 100f);
-                foreach (KeyValuePair<string, float> kv in through)   _hostThrough[kv.Key]   = UnityEngine.Mathf.Clamp01(kv.Value);
-                foreach (KeyValuePair<string, float> kv in overrides) _hostOverrides[kv.Key] = UnityEngine.Mathf.Clamp(kv.Value, 0f, 100f);
+                foreach (KeyValuePair<string, float> kv in smell)     _hostSmell[kv.Key]     = Mathf.Clamp(kv.Value, 0f, 100f);
+                foreach (KeyValuePair<string, float> kv in through)   _hostThrough[kv.Key]   = Mathf.Clamp01(kv.Value);
+                foreach (KeyValuePair<string, float> kv in overrides) _hostOverrides[kv.Key] = Mathf.Clamp(kv.Value, 0f, 100f);
 
-                _hostBagWeight      = UnityEngine.Mathf.Clamp01(bag);
-                _hostDefaultProduct = UnityEngine.Mathf.Clamp(defProduct, 0f, 100f);
-                _hostDefaultOther   = UnityEngine.Mathf.Clamp(defOther,   0f, 100f);
+                _hostBagWeight      = Mathf.Clamp01(bag);
+                _hostDefaultProduct = Mathf.Clamp(defProduct, 0f, 100f);
+                _hostDefaultOther   = Mathf.Clamp(defOther,   0f, 100f);
                 _hasHost            = true;
 
                 Logger.Msg(
@@ -495,12 +496,12 @@ namespace K9_Patrol.Source.Utils
                 {
                     float exact;
                     if (_hostOverrides.TryGetValue(itemId, out exact))
-                        return UnityEngine.Mathf.Max(0f, exact);
+                        return Mathf.Max(0f, exact);
 
                     string k;
                     float  ks;
                     if (_kind.TryGetValue(itemId, out k) && _hostSmell.TryGetValue(k, out ks))
-                        return UnityEngine.Mathf.Max(0f, ks);
+                        return Mathf.Max(0f, ks);
                 }
 
                 return isProduct ? _hostDefaultProduct : _hostDefaultOther;
@@ -510,12 +511,12 @@ namespace K9_Patrol.Source.Utils
             {
                 float v;
                 if (_overrides.TryGetValue(itemId, out v))
-                    return UnityEngine.Mathf.Max(0f, v);
+                    return Mathf.Max(0f, v);
 
                 string k;
                 float ks;
                 if (_kind.TryGetValue(itemId, out k) && _smell.TryGetValue(k, out ks))
-                    return UnityEngine.Mathf.Max(0f, ks);
+                    return Mathf.Max(0f, ks);
             }
 
             return isProduct ? DefaultSmellProduct : DefaultSmellOther;
@@ -547,14 +548,14 @@ namespace K9_Patrol.Source.Utils
                 float hm;
                 if (!_hostThrough.TryGetValue(key, out hm))
                     hm = key == UnpackagedKey ? 1.0f : DefaultThroughputFor(key, EStealthLevel.None);
-                return UnityEngine.Mathf.Clamp01(hm);
+                return Mathf.Clamp01(hm);
             }
 
             float m;
             if (!_through.TryGetValue(key, out m))
                 m = key == UnpackagedKey ? 1.0f : DefaultThroughputFor(key, EStealthLevel.None);
 
-            return UnityEngine.Mathf.Clamp01(m);
+            return Mathf.Clamp01(m);
         }
 
 
@@ -569,11 +570,11 @@ namespace K9_Patrol.Source.Utils
                 return 0f;
 
             float fullRadiusScore =
-                UnityEngine.Mathf.Max(0.01f, K9Config.ScentFullRadiusScore.Value);
+                Mathf.Max(0.01f, K9Config.ScentFullRadiusScore.Value);
             float maxMultiplier =
-                UnityEngine.Mathf.Max(0.1f, K9Config.ScentMaxRadiusMultiplier.Value);
+                Mathf.Max(0.1f, K9Config.ScentMaxRadiusMultiplier.Value);
 
-            return UnityEngine.Mathf.Min(score / fullRadiusScore, maxMultiplier);
+            return Mathf.Min(score / fullRadiusScore, maxMultiplier);
         }
 
 
@@ -587,7 +588,7 @@ namespace K9_Patrol.Source.Utils
         // ----------------------------------------------------------------
         internal static void DiscoverOnce()
         {
-            if (_discovered && UnityEngine.Time.unscaledTime < _nextRescanAt)
+            if (_discovered && Time.unscaledTime < _nextRescanAt)
                 return;
 
             try
@@ -601,7 +602,7 @@ namespace K9_Patrol.Source.Utils
                 if (defs == null || defs.Count == 0) return;
 
                 _discovered   = true;
-                _nextRescanAt = UnityEngine.Time.unscaledTime + RESCAN_INTERVAL;
+                _nextRescanAt = Time.unscaledTime + RESCAN_INTERVAL;
                 EnsureLoaded();   // seed the in-memory defaults first
 
                 int newKinds     = 0;
@@ -678,14 +679,14 @@ namespace K9_Patrol.Source.Utils
                     "K9 scent table discovery failed (" + ex.Message +
                     "); defaults will be used until the next scan.");
                 _discovered   = true;
-                _nextRescanAt = UnityEngine.Time.unscaledTime + RESCAN_INTERVAL;
+                _nextRescanAt = Time.unscaledTime + RESCAN_INTERVAL;
             }
         }
 
 
         // A product counts as a drug only when it lists at least one drug
         // type; anything else is sorted by its category.
-        private static System.Nullable<EDrugType> SafeDrugType(ProductDefinition p)
+        private static EDrugType? SafeDrugType(ProductDefinition p)
         {
             try
             {
@@ -700,7 +701,7 @@ namespace K9_Patrol.Source.Utils
         {
             try
             {
-                return (uint)def.legalStatus != 0;
+                return def.legalStatus != ELegalStatus.Legal;
             }
             catch { return false; }
         }
