@@ -587,7 +587,6 @@ namespace K9_Patrol.Source.Controllers
                         _lastSearchAt[_pursuitTarget.GetInstanceID()] = Time.time;
                         Logger.Debug($"Body search REQUESTED by officer {Officer.GetInstanceID()} on {_pursuitTarget.PlayerCode}.");
 
-                        // === NATURAL COMPLETION ===
                         // Listen for the search to finish rather than forcing it.
                         AddSearchListeners();
                     }

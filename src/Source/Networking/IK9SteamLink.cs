@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace K9_Patrol.Source.Networking;
 
 internal interface IK9SteamLink
@@ -12,13 +14,13 @@ internal interface IK9SteamLink
 
     void PublishModBeacon();
 
-    System.Collections.Generic.List<string> GetMembersWithoutMod();
+    List<string> GetMembersWithoutMod();
 
     void SendContrabandToHost(uint seq, byte flags, byte minStealth, float scent);
 
     void BroadcastUnit(byte op, int officerId, string officerGuid, byte state, string targetPlayerCode);
 
-    void BroadcastSnapshot(System.Collections.Generic.List<K9SnapshotEntry> entries);
+    void BroadcastSnapshot(List<K9SnapshotEntry> entries);
 
     void BroadcastEvent(byte kind, int officerId, string officerGuid);
 

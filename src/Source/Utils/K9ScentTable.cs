@@ -10,7 +10,7 @@ using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Product.Packaging;
 using UnityEngine;
-using MelonLoaderUtils = MelonLoader.Utils;
+using MelonLoader.Utils;
 
 namespace K9_Patrol.Source.Utils
 {
@@ -716,7 +716,7 @@ namespace K9_Patrol.Source.Utils
                 if (string.IsNullOrEmpty(_path))
                 {
                     string dir  = System.IO.Path.Combine(
-                        MelonLoaderUtils.MelonEnvironment.UserDataDirectory,
+                        MelonEnvironment.UserDataDirectory,
                         "NormeTo-K9Patrol");
                     _path = System.IO.Path.Combine(dir, FileName);
                 }
