@@ -479,7 +479,7 @@ namespace K9_Patrol.Source.Controllers
             if (K9DogNPC != null) { K9DogNPC._pursuitTarget = _pursuitTarget; if (!_alertAnnounced) { _alertAnnounced = true; K9DogNPC.TriggerAlert(); } }
 
             SetTracking(true);
-            EnsureOfficerAgentAndSetDestination(bestCandidate.transform.position);
+            SetOfficerDestination(bestCandidate.transform.position);
             NetState(K9NetSync.K9NetState.Tracking, _pursuitTarget, force: true);
         }
 
@@ -509,7 +509,7 @@ namespace K9_Patrol.Source.Controllers
             catch { }
         }
 
-        private void EnsureOfficerAgentAndSetDestination(Vector3 pos)
+        private void SetOfficerDestination(Vector3 pos)
         {
             Vector3 snapped = default;
             try

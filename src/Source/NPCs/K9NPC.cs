@@ -175,7 +175,7 @@ namespace K9_Patrol.Source.NPCs
             {
                 if (!_animParamValidated)
                 {
-                    ValidateAnimatorParameter();
+                    ValidateAnimatorParameters();
                 }
 
                 _overlayHoldUntil = Time.time + OVERLAY_BARK_HOLD;
@@ -688,7 +688,7 @@ namespace K9_Patrol.Source.NPCs
 
             if (!_animParamValidated)
             {
-                ValidateAnimatorParameter();
+                ValidateAnimatorParameters();
             }
 
             // Walking while following or investigating.
@@ -788,7 +788,7 @@ namespace K9_Patrol.Source.NPCs
             }
         }
 
-        private void ValidateAnimatorParameter()
+        private void ValidateAnimatorParameters()
         {
             _animParamValidated = true;
             if (_anim == null)
@@ -881,7 +881,7 @@ namespace K9_Patrol.Source.NPCs
             EnsureAudioSource();
 
             // Check which layers and parameters the bundle's controller provides.
-            ValidateAnimatorParameter();
+            ValidateAnimatorParameters();
 
             // Schedule the first ambient "woof" so dogs don't sit in dead silence
             // between the rare aggression-state barks.
