@@ -245,15 +245,15 @@ namespace K9_Patrol.Source.Networking
                 byte stealth = applied == null ? (byte)0 : (byte)applied.StealthLevel;
                 if (stealth < totals.MinStealth) totals.MinStealth = stealth;
 
-                string packagingId = applied == null ? "(none)" : applied.ID;
+                string packagingId = applied == null ? K9ScentTable.UnpackagedKey : applied.ID;
                 int units = applied == null ? 1 : Mathf.Max(1, applied.Quantity);
-                int perChild = quantity * units;
-                float bump = K9ScentTable.SmellOf(product.ID, true);
-                float smell = bump * perChild * K9ScentTable.PackagingMultiplier(packagingId) * weight;
+                int totalUnits = quantity * units;
+                float unitSmell = K9ScentTable.SmellOf(product.ID, true);
+                float smell = unitSmell * totalUnits * K9ScentTable.PackagingMultiplier(packagingId) * weight;
                 totals.Scent += smell;
 
                 if (log != null) log.Append(SlotLinePrefix).Append($"{where} {index}: {product.ID} x{quantity} in '{packagingId}' " +
-                    $"({units}/pack = {perChild} units) smell {bump:0.###} x {K9ScentTable.PackagingMultiplier(packagingId):0.##} hidden{suffix} -> {smell:0.###}");
+                    $"({units}/pack = {totalUnits} units) smell {unitSmell:0.###} x {K9ScentTable.PackagingMultiplier(packagingId):0.##} hidden{suffix} -> {smell:0.###}");
                 return;
             }
 
