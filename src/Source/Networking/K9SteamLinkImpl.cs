@@ -500,8 +500,7 @@ namespace K9_Patrol.Source.Networking
         internal const int Version = 2;
         internal static bool TryVersion(string s, out int v) =>
             int.TryParse(s, NumberStyles.Integer, Inv, out v);
-        internal static readonly System.Globalization.CultureInfo Inv =
-            System.Globalization.CultureInfo.InvariantCulture;
+        internal static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     }
     
     internal sealed class K9ContrabandMessage : P2PMessage
