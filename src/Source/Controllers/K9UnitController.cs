@@ -183,8 +183,7 @@ namespace K9_Patrol.Source.Controllers
                     MaintainPursuit();
 
                     // While the search runs, face officer and dog toward the target.
-                    if (Officer != null && Officer.BodySearchBehaviour != null && Officer.BodySearchBehaviour.Active
-                        && _currentSearchTarget != null)
+                    if (OfficerIsSearching && _currentSearchTarget != null)
                     {
                         FaceOfficerTowardTarget(_currentSearchTarget);
                         FaceDogTowardTarget(_currentSearchTarget);
@@ -216,8 +215,7 @@ namespace K9_Patrol.Source.Controllers
             else
             {
                 // Client side: only aim the dog at the search target.
-                if (Officer != null && Officer.BodySearchBehaviour != null && Officer.BodySearchBehaviour.Active
-                    && _currentSearchTarget != null)
+                if (OfficerIsSearching && _currentSearchTarget != null)
                 {
                     FaceDogTowardTarget(_currentSearchTarget);
                 }
@@ -545,7 +543,7 @@ namespace K9_Patrol.Source.Controllers
             // While a search is pending or running, leave target and destination alone.
             if (_isSearchListenerActive)
             {
-                if (Officer.BodySearchBehaviour != null && Officer.BodySearchBehaviour.Active && _currentSearchTarget != null) return;
+                if (OfficerIsSearching && _currentSearchTarget != null) return;
             }
             else
             {
@@ -554,17 +552,7 @@ namespace K9_Patrol.Source.Controllers
                 if (distToTargetSq > releaseRadius * releaseRadius) { ClearPursuit(force: false); return; }
 
                 // Chase the suspect's current position.
-                try
-                {
-                    if (Officer.Movement != null && Officer.Movement.CanMove)
-                    {
-                        Vector3 playerPos = _pursuitTarget.transform.position;
-                        Vector3 snapped = default;
-                        if (Officer.Movement.GetClosestReachablePoint(playerPos, ref snapped) && snapped != Vector3.zero)
-                            Officer.Movement.SetDestination(snapped);
-                    }
-                }
-                catch { }
+                SetOfficerDestination(_pursuitTarget.transform.position);
 
                 float distToTarget = Vector3.Distance(Officer.transform.position, _pursuitTarget.transform.position);
 
@@ -576,7 +564,7 @@ namespace K9_Patrol.Source.Controllers
                     int targetId = _pursuitTarget.GetInstanceID();
                     if (!_lastSearchAt.TryGetValue(targetId, out var lastAt) || Time.time - lastAt >= K9Config.SearchCooldown.Value)
                     {
-                        if (Officer.BodySearchBehaviour != null && Officer.BodySearchBehaviour.Active) return;
+                        if (OfficerIsSearching) return;
                         if (Time.time - _lastBeginSearchTime < MIN_SEARCH_BEGIN_INTERVAL) return;
                         _lastBeginSearchTime = Time.time;
 
